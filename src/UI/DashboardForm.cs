@@ -334,8 +334,8 @@ namespace PriviLin.UI
             {
                 var d = SupportReport.CreateAndShow("Demande d'assistance (tableau de bord)", null);
                 UiKit.Message(this, d == null
-                    ? "Écrivez à support@assistance.example en décrivant le problème."
-                    : "Le fichier « Privilin - demande d'assistance.txt » est prêt sur votre Bureau.\n\nJoignez-le à un e-mail pour support@assistance.example"
+                    ? "Écrivez à " + Paths.SupportContact + " en décrivant le problème."
+                    : "Le fichier « Privilin - demande d'assistance.txt » est prêt sur votre Bureau.\n\nJoignez-le à un e-mail pour " + Paths.SupportContact
                       + ", avec quelques mots sur ce qui se passe : nous saurons tout de suite quoi vous répondre.",
                     MessageBoxIcon.Information);
             };
