@@ -438,14 +438,14 @@ namespace PriviLin.UI
                     _status.Text = "Ajout du menu Privilin dans Word...";
                     // Run off the UI thread. A non-null result is an error message, and setup
                     // continues.
-                    wordResult = await Task.Run(() => Integration.InstallWordMenu());
+                    wordResult = await Task.Run(() => Integration.InstallWordMenu(null));
                     if (wordResult != null) Log.Install("Menu Word non installé : " + wordResult);
                 }
                 else if (settings.WordMenu == false)
                 {
                     // Only an explicit false removes the menu; null leaves any existing menu as it
                     // is.
-                    Integration.RemoveWordMenu(); // décoché : retire le menu s'il était installé
+                    Integration.RemoveWordMenu(null); // décoché : retire le menu s'il était installé
                 }
 
                 // Removal is attempted only when the printer was installed and the user unticked
