@@ -10,12 +10,24 @@ using System.Windows.Forms;
 using PriviLin.Core;
 using PriviLin.Relay;
 using Xunit;
+using Xunit.Abstractions;
 
 // Paths are per user: the tests share one HOME and run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("PriviLin.Tests.StartTestsFirst", "PriviLin.Tests")]
 
 namespace PriviLin.Tests
 {
+    /// <summary>
+    /// A tray made in this process keeps its command pipe until the process ends, and would take
+    /// the command of a launch: the launches of StartTests come before any such tray.
+    /// </summary>
+    public class StartTestsFirst : ITestCollectionOrderer
+    {
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections) =>
+            collections.OrderBy(c => c.DisplayName.EndsWith(".StartTests") ? 0 : 1);
+    }
+
     /// <summary>Each test starts from empty Privilin folders, with a relay stand-in of its own.</summary>
     public abstract class Isolated : IDisposable
     {
@@ -63,28 +75,44 @@ namespace PriviLin.Tests
         }
     }
 
-    /// <summary>Runs a test body on a thread with a Windows Forms message loop, as the tray does.</summary>
+    /// <summary>
+    /// Runs test bodies on one thread with a Windows Forms message loop, as the tray does. One for
+    /// the whole run: under Mono, every WindowsFormsSynchronizationContext posts to the thread
+    /// that made the first one, so no Windows Forms code runs on the test threads.
+    /// </summary>
     public static class Ui
     {
-        public static void Run(Func<Task> body)
+        static Control _loop;
+
+        static void Start()
         {
-            Exception failure = null;
+            if (_loop != null) return;
+            var ready = new ManualResetEventSlim();
             var thread = new Thread(() =>
             {
+                _loop = new Control();
+                _loop.CreateControl();
                 SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                var ctx = new ApplicationContext();
-                SynchronizationContext.Current.Post(async _ =>
-                {
-                    try { await body(); }
-                    catch (Exception e) { failure = e; }
-                    finally { ctx.ExitThread(); }
-                }, null);
-                Application.Run(ctx);
-            });
+                ready.Set();
+                Application.Run();
+            }) { IsBackground = true, Name = "ui" };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            if (!thread.Join(TimeSpan.FromSeconds(60))) throw new TimeoutException("la boucle de l'interface ne s'est pas arrêtée");
-            if (failure != null) throw new Exception(failure.Message, failure);
+            ready.Wait();
+        }
+
+        public static void Run(Action body) => Run(() => { body(); return Task.CompletedTask; });
+
+        public static void Run(Func<Task> body)
+        {
+            Start();
+            var done = new TaskCompletionSource<bool>();
+            _loop.BeginInvoke(new Action(async () =>
+            {
+                try { await body(); done.SetResult(true); }
+                catch (Exception e) { done.SetException(e); }
+            }));
+            if (!done.Task.Wait(TimeSpan.FromSeconds(60))) throw new TimeoutException("le test ne s'est pas terminé sur le fil de l'interface");
         }
 
         /// <summary>Answers each dialog of type T that opens (a message box included) with act,
