@@ -43,7 +43,7 @@ namespace PriviLin.Relay
             public Device Device;
             public Dictionary<string, object> Vet;
             public byte[] Pdf, Signed;
-            public bool PdfDropped, Acknowledged;
+            public bool PdfDropped;
             public int Reminders;
         }
 
@@ -169,7 +169,7 @@ namespace PriviLin.Relay
                 case "POST demandes":
                     return Create(me, input);
                 case "GET demandes":
-                    return _requests.Where(r => r.Device == me && !r.Acknowledged).Select(r => new { @ref = r.Ref, ordinal = Field(r.Vet, "ordinal"), statut = r.Status, termine = r.Status != "EN_ATTENTE", pdfDisponible = Available(r) }).ToList();
+                    return _requests.Where(r => r.Device == me).Select(r => new { @ref = r.Ref, ordinal = Field(r.Vet, "ordinal"), statut = r.Status, termine = r.Status != "EN_ATTENTE", pdfDisponible = Available(r) }).ToList();
                 case "GET clinique/demandes":
                     return new { demandes = _requests.Where(r => r.Device.Clinic == me.Clinic).Select(r => new { @ref = r.Ref, ordinal = Field(r.Vet, "ordinal"), statut = r.Status, termine = r.Status != "EN_ATTENTE", pdfDisponible = Available(r), origine = r.Origin, poste = r.Device.Name, cree = r.Created, recu_le = r.Received, nom = r.Title }).ToList() };
                 case "GET demandes/*/pdf":
@@ -178,7 +178,6 @@ namespace PriviLin.Relay
                     return signed.Signed ?? throw Error(409, "NON_SIGNE", "Ce document n'est pas signé.");
                 case "POST demandes/*/accuse":
                     var ack = Find(me, p[1]);
-                    ack.Acknowledged = true;
                     bool drop = Field(input, "supprimer") is bool b && b && ack.Signed != null;
                     if (drop) { ack.PdfDropped = true; ack.Pdf = ack.Signed = null; }
                     return new { ok = true, supprime = drop };
