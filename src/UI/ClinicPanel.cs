@@ -69,20 +69,19 @@ namespace PriviLin.UI
                     AutoSize = true, ForeColor = UiKit.Muted, Font = UiKit.Small, Margin = Padding.Empty
                 });
                 var action = UiKit.SecondaryButton(d.Moi ? "Déconnecter ce poste" : "Déconnecter");
-                var device = d;
                 action.Click += async (_, _) =>
                 {
-                    if (device.Moi) { SelfDisconnectRequested?.Invoke(); return; }
-                    if (UiKit.Message(FindForm(), "Déconnecter le poste « " + device.Nom + " » de la clinique ?\n\nPour s'en servir à nouveau, il faudra y saisir le code établissement.",
+                    if (d.Moi) { SelfDisconnectRequested?.Invoke(); return; }
+                    if (UiKit.Message(FindForm(), "Déconnecter le poste « " + d.Nom + " » de la clinique ?\n\nPour s'en servir à nouveau, il faudra y saisir le code établissement.",
                         MessageBoxIcon.Question, MessageBoxButtons.YesNo) != DialogResult.Yes) return;
                     try
                     {
-                        using (var api = new RelayClient(_service)) await api.DisconnectDevice(device.Id);
-                        Log.Write("Poste « " + device.Nom + " » déconnecté depuis ce poste");
+                        using (var api = new RelayClient(_service)) await api.DisconnectDevice(d.Id);
+                        Log.Write("Poste « " + d.Nom + " » déconnecté depuis ce poste");
                     }
                     catch (Exception ex)
                     {
-                        UiKit.Message(FindForm(), "Le poste « " + device.Nom + " » n'a pas pu être déconnecté :\n" + ex.Message, MessageBoxIcon.Warning, MessageBoxButtons.OK);
+                        UiKit.Message(FindForm(), "Le poste « " + d.Nom + " » n'a pas pu être déconnecté :\n" + ex.Message, MessageBoxIcon.Warning, MessageBoxButtons.OK);
                     }
                     await Reload();
                 };
