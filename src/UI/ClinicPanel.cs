@@ -26,10 +26,18 @@ namespace PriviLin.UI
         public ClinicPanel(Connection service, int width)
         {
             _service = service;
+            AutoSize = true;
+            FlowDirection = FlowDirection.TopDown;
+            WrapContents = false;
+            BackColor = Color.White;
+            Font = UiKit.Base;
+            Padding = Padding.Empty;
+            Margin = UiKit.Pd(0, 4, 0, 0);
             _table.MinimumSize = new Size(width, 0);
             _table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             _table.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-            UiKit.StyleSection(this, "Postes connectés", _table);
+            Controls.Add(UiKit.SectionLabel("Postes connectés"));
+            Controls.Add(_table);
         }
 
         public async Task Reload()
@@ -46,7 +54,8 @@ namespace PriviLin.UI
             }
             if (IsDisposed || gen != _gen) return;
             _table.SuspendLayout();
-            UiKit.ClearRows(_table);
+            while (_table.Controls.Count > 0) { var c = _table.Controls[0]; _table.Controls.Remove(c); c.Dispose(); }
+            _table.RowStyles.Clear();
             if (devices == null)
                 AddRow(0, new Label { Text = "Liste des postes indisponible : " + error, AutoSize = true, ForeColor = UiKit.Bad, MaximumSize = UiKit.Sz(440, 0) }, null);
             int row = 0;

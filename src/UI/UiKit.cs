@@ -312,30 +312,6 @@ namespace PriviLin.UI
             return new Label { Text = text, Font = Section, ForeColor = Navy, AutoSize = true, Margin = Pd(0, 14, 0, 4) };
         }
 
-        /// <summary>Section des Paramètres : son titre puis sa table de lignes, l'une sous l'autre.</summary>
-        public static void StyleSection(FlowLayoutPanel p, string title, TableLayoutPanel table)
-        {
-            p.AutoSize = true;
-            p.FlowDirection = FlowDirection.TopDown;
-            p.WrapContents = false;
-            p.BackColor = Color.White;
-            p.Font = Base;
-            p.Padding = Padding.Empty;
-            p.Margin = Pd(0, 4, 0, 0);
-            p.Controls.Add(SectionLabel(title));
-            p.Controls.Add(table);
-        }
-
-        /// <summary>
-        /// Vide la table : chaque contrôle est retiré puis libéré, car vider la table seule ne
-        /// libérerait pas ses libellés et boutons.
-        /// </summary>
-        public static void ClearRows(TableLayoutPanel table)
-        {
-            while (table.Controls.Count > 0) { var c = table.Controls[0]; table.Controls.Remove(c); c.Dispose(); }
-            table.RowStyles.Clear();
-        }
-
         /// <summary>Phrase d'aide en gris.</summary>
         public static Label Hint(string text)
         {

@@ -112,11 +112,19 @@ namespace PriviLin.UI
         public IntegrationPanel(Func<string> receptionFolder)
         {
             _folder = receptionFolder;
+            AutoSize = true;
+            FlowDirection = FlowDirection.TopDown;
+            WrapContents = false;
+            BackColor = Color.White;
+            Font = UiKit.Base;
+            Padding = Padding.Empty;
+            Margin = UiKit.Pd(0, 4, 0, 0);
             _table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, UiKit.S(22)));
             _table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, UiKit.S(170)));
             _table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             _table.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-            UiKit.StyleSection(this, "Intégration à Windows", _table);
+            Controls.Add(UiKit.SectionLabel("Intégration à Windows"));
+            Controls.Add(_table);
             HandleCreated += (_, _) => RefreshRows();
         }
 
@@ -131,7 +139,10 @@ namespace PriviLin.UI
             // control is rebuilt.
             if (IsDisposed || gen != _gen) return;
             _table.SuspendLayout();
-            UiKit.ClearRows(_table);
+            // Old rows are removed one at a time and disposed, because clearing the table alone
+            // would not free the labels and buttons.
+            while (_table.Controls.Count > 0) { var c = _table.Controls[0]; _table.Controls.Remove(c); c.Dispose(); }
+            _table.RowStyles.Clear();
             int row = 0;
             foreach (var s in rows)
             {
