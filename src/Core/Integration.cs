@@ -139,7 +139,7 @@ namespace PriviLin.Core
 
         public static void OpenPrinterSettings()
         {
-            try { Process.Start("ms-settings:printers"); } catch { }
+            try { Process.Start(new ProcessStartInfo("ms-settings:printers") { UseShellExecute = true }); } catch { }
         }
 
         // Les processus WINWORD en cours, détaillés dans le journal

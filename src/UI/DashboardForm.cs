@@ -689,7 +689,7 @@ namespace PriviLin.UI
                 // UseItemStyleForSubItems is turned off above so each subitem can be greyed out
                 // here, marking rows that belong to other workstations.
                 foreach (ListViewItem.ListViewSubItem c0 in item.SubItems) c0.ForeColor = UiKit.Muted;
-                if (d.Ref == keep) item.Selected = true;
+                if (keep != null && d.Ref == keep) item.Selected = true;
                 rows.Add(Tuple.Create(d.Created, item));
             }
             _list.BeginUpdate();

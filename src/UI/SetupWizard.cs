@@ -298,7 +298,10 @@ namespace PriviLin.UI
                 // Resources are looked up as "PriviLin.Assets." plus the file name. A missing or
                 // unreadable one yields null, and the card then shows no picture.
                 using (var s = Assembly.GetExecutingAssembly().GetManifestResourceStream("PriviLin.Assets." + name))
-                    return s == null ? null : new Bitmap(Image.FromStream(s));
+                {
+                    if (s == null) return null;
+                    using (var img = Image.FromStream(s)) return new Bitmap(img);
+                }
             }
             catch
             {

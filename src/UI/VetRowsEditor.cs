@@ -156,6 +156,9 @@ namespace PriviLin.UI
         private void Rebuild()
         {
             _table.SuspendLayout();
+            // The header labels are made anew below, so the old ones are disposed; the row
+            // controls are kept.
+            foreach (var h in _table.Controls.OfType<Label>().ToList()) h.Dispose();
             _table.Controls.Clear();
             _table.RowStyles.Clear();
             int n = _rows.Count;

@@ -224,8 +224,8 @@ namespace PriviLin.UI
                                 MessageBoxIcon.Information, MessageBoxButtons.OK);
                             // If the settings page for this app cannot be opened, the general
                             // installed-apps page is tried; a failure of both is ignored.
-                            try { System.Diagnostics.Process.Start("ms-settings:appsfeatures-app"); }
-                            catch { try { System.Diagnostics.Process.Start("ms-settings:appsfeatures"); } catch { } }
+                            try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ms-settings:appsfeatures-app") { UseShellExecute = true }); }
+                            catch { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ms-settings:appsfeatures") { UseShellExecute = true }); } catch { } }
                         }
                         RefreshRows();
                     };
