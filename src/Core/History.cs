@@ -83,7 +83,7 @@ namespace PriviLin.Core
         /// Local time with no zone, in the one format ParseDate accepts; for example
         /// "2024-03-05T14:07:09".
         /// </summary>
-        public static string Now() { return DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"); }
+        public static string Now() { return DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss", System.Globalization.CultureInfo.InvariantCulture); }
 
         /// <summary>
         /// Any other format, null or empty text gives DateTime.MinValue instead of throwing, so
